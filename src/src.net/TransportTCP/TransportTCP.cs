@@ -14,9 +14,9 @@ namespace Proxy.Mono.Transport.TransportTCP
 {
     public class TransportTcpFactory : ITransportFactory
     {
-        public ITransport Create(TransportProtocols i)
+        public ITransport Create(TransportProtocols protocol)
         {
-            if (i == TransportProtocols.TCP)
+            if (protocol == TransportProtocols.TCP)
             {
                 return new TransportTCP();
             }
@@ -39,7 +39,7 @@ namespace Proxy.Mono.Transport.TransportTCP
             TransportManager.Instance.RegisterTransportFactory(TransportProtocols.TCP, factory);
         }
 
-        private bool b;
+        private bool flushAfterEveryWrite;
         private TcpClient tcpClient;
         private bool closing;
 
@@ -118,11 +118,11 @@ namespace Proxy.Mono.Transport.TransportTCP
                     throw new PrxNetClientException("Failed to connect.", isTransportException: true);
                 }
 
-                var theirData = TransportTCP.ExtractPeerData(tcpClientCopy);
+                var peerConnection = TransportTCP.ExtractPeerData(tcpClientCopy);
 
-                Log.WriteInfo(PrxLogTransport.Normal, "OpenAsync Sucessfully connected to: {0}", theirData.Address.ToString());
+                Log.WriteInfo(PrxLogTransport.Normal, "OpenAsync Sucessfully connected to: {0}", peerConnection.Address.ToString());
 
-                return new TransportConnectionAttributes(theirData, null);
+                return new TransportConnectionAttributes(peerConnection, null);
             }
             catch (ArgumentException e)
             {
@@ -229,7 +229,7 @@ namespace Proxy.Mono.Transport.TransportTCP
 
         public bool FlushAfterEveryWrite
         {
-            set { b = value; }
+            set { flushAfterEveryWrite = value; }
         }
 
         public bool TrustedSSLCertificate { get; set; }
