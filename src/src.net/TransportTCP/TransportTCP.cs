@@ -35,8 +35,7 @@ namespace Proxy.Mono.Transport.TransportTCP
 
         public static void Initialize()
         {
-            var factory = new TransportTcpFactory();
-            TransportManager.Instance.RegisterTransportFactory(TransportProtocols.TCP, factory);
+            TransportManager.Instance.RegisterTransportFactory(TransportProtocols.TCP, new TransportTcpFactory());
         }
 
         private bool flushAfterEveryWrite;
@@ -91,7 +90,7 @@ namespace Proxy.Mono.Transport.TransportTCP
             {
                 if (closing)
                 {
-                    // Connections transportType have been closed so start a new connection
+                    // Connections have been closed so start a new connection
                     // This code will be hit if a hang-up occurs during the peer connection phase.
                     throw new TransportClosedException();
                 }
@@ -272,12 +271,10 @@ namespace Proxy.Mono.Transport.TransportTCP
         {
             string address = "unknown";
             int port = 0;
+            if (client.Client.RemoteEndPoint is IPEndPoint ip)
             {
-                if (client.Client.RemoteEndPoint is IPEndPoint ip)
-                {
-                    port = ip.Port;
-                    address = ip.Address.ToString();
-                }
+                port = ip.Port;
+                address = ip.Address.ToString();
             }
 
             return new PeerConnection
